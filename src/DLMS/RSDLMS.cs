@@ -241,7 +241,7 @@ namespace BelnoRel.DLMS
         #region Link操作函数
         private void mac_connect()
         {
-            if (DLMSOption.Media == RSLinkMedia.RSLM_LOCALPORT)
+            if (DLMSOption.Media == RSMediaType.Serial)
             {
                 m_serial.Close();
                 m_serial.Open();
@@ -258,7 +258,7 @@ namespace BelnoRel.DLMS
         }
         private void mac_disconnect()
         {
-            if (DLMSOption.Media == RSLinkMedia.RSLM_LOCALPORT)
+            if (DLMSOption.Media == RSMediaType.Serial)
             {
                 m_serial.Close();
             }
@@ -275,7 +275,7 @@ namespace BelnoRel.DLMS
 
         private void mac_send(byte[] buf, int len)
         {
-            if (DLMSOption.Media == RSLinkMedia.RSLM_LOCALPORT)
+            if (DLMSOption.Media == RSMediaType.Serial)
             {
                 m_serial.Write(buf, 0, len);
             }
@@ -287,7 +287,7 @@ namespace BelnoRel.DLMS
         private int mac_recv(byte[] buf, int offset)
         {
             int room = buf.Length - offset;
-            if (DLMSOption.Media == RSLinkMedia.RSLM_LOCALPORT)
+            if (DLMSOption.Media == RSMediaType.Serial)
             {
                 int count = Math.Min(m_serial.BytesToRead, room);
                 if (count <= 0) return 0;
@@ -400,13 +400,13 @@ namespace BelnoRel.DLMS
         private void link_connect()
         {
             this.mac_connect();
-            if(DLMSOption.Media == RSLinkMedia.RSLM_LOCALPORT)
+            if(DLMSOption.Media == RSMediaType.Serial)
             {
                 this.link_hdlc_connect();
             }
             else
             {
-                if (DLMSOption.Interface == RSMacInterface.RSInterface_HDLC)
+                if (DLMSOption.Interface == RSInterfaceType.HDLC)
                     this.link_hdlc_connect();
             }
         }
@@ -567,7 +567,7 @@ namespace BelnoRel.DLMS
             Array.Clear(m_linkTX, 0, m_linkTX.Length);
             Array.Clear(m_linkRX, 0, m_linkRX.Length);
 
-            if (DLMSOption.Interface == RSMacInterface.RSInterface_HDLC)
+            if (DLMSOption.Interface == RSInterfaceType.HDLC)
             {
                 return hdlc();
             }
@@ -582,13 +582,13 @@ namespace BelnoRel.DLMS
             {
                 if (!m_connected) return;
 
-                if (DLMSOption.Media == RSLinkMedia.RSLM_LOCALPORT)
+                if (DLMSOption.Media == RSMediaType.Serial)
                 {
                     this.link_hdlc_disconnect();
                 }
                 else
                 {
-                    if (DLMSOption.Interface == RSMacInterface.RSInterface_HDLC)
+                    if (DLMSOption.Interface == RSInterfaceType.HDLC)
                         this.link_hdlc_disconnect();
                 }
             }
@@ -1177,22 +1177,6 @@ namespace BelnoRel.DLMS
         }
 
 
-
-    }
-    public delegate void RSDLMS_CommHandler(RSDLMS sender, bool send, byte[] buffer, int len);
-
-    public enum RSHDLC_TYPE
-    {
-        FDLMS_HDLC_TYPE_UNKNOWN,
-        FDLMS_HDLC_TYPE_I,
-        FDLMS_HDLC_TYPE_RR,
-        FDLMS_HDLC_TYPE_RNR,
-        FDLMS_HDLC_TYPE_SNRM,
-        FDLMS_HDLC_TYPE_DISC,
-        FDLMS_HDLC_TYPE_UA,
-        FDLMS_HDLC_TYPE_DM,
-        FDLMS_HDLC_TYPE_FRMR,
-        FDLMS_HDLC_TYPE_UI
 
     }
 }
