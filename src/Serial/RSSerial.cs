@@ -122,6 +122,20 @@ namespace BelnoRel.Serial
             set { base.Handshake = value; }
         }
 
+        // Mono's SerialPort does not implement these three; hidden from the grid and SaveConfig.
+        [Browsable(false)]
+        public new bool DiscardNull { get; set; }
+
+        [Browsable(false)]
+        public new byte ParityReplace { get; set; }
+
+        [Browsable(false)]
+        public new int ReceivedBytesThreshold
+        {
+            get { return base.ReceivedBytesThreshold; }
+            set { base.ReceivedBytesThreshold = value; }
+        }
+
         [Description("在需要等待的操作中是否阻塞消息循环。 默认 false")]
         [DefaultValue(false)]
         public bool Blocking { get; set; }
@@ -195,7 +209,7 @@ namespace BelnoRel.Serial
             this.DtrEnable = false;
             this.Handshake = Handshake.None;
             this.Blocking = false;
-            base.DiscardNull = false;
+            DiscardNull = false;
             // 63 is the code for '?', which takes the place of bytes that fail the parity check.
             ParityReplace = (byte)63;
             ReadBufferSize = 1024*4;
