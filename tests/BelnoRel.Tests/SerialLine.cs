@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
+using BelnoRel.Stubs.Meter;
 
 namespace BelnoRel.Tests
 {
@@ -45,6 +46,27 @@ namespace BelnoRel.Tests
                 m_socat.Kill();
             m_socat.WaitForExit();
             m_socat.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A meter stand-in on a free port with a serial line bridged to it.
+    /// </summary>
+    public sealed class MeterLine : IDisposable
+    {
+        public readonly RSMeterServer Meter;
+        public readonly SerialLine Line;
+
+        public MeterLine(string protocol)
+        {
+            Meter = new RSMeterServer(protocol);
+            Line = new SerialLine(Meter.Port);
+        }
+
+        public void Dispose()
+        {
+            Line.Dispose();
+            Meter.Dispose();
         }
     }
 }
