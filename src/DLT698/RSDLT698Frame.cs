@@ -110,6 +110,8 @@ namespace BelnoRel.DLT698
             offset = offset + 2;
 
             Buffer.BlockCopy(APDU, 0, FrameBuffer, offset, APDU.Length);
+            for (int i = 0; CW_SC == 1 && i < APDU.Length; i++)
+                FrameBuffer[offset + i] += 0x33;
 
             offset += APDU.Length;
 
@@ -208,6 +210,8 @@ namespace BelnoRel.DLT698
             int apduLen = realBuf.Length - indexEnd - 3;
             Byte[] apduBuf = new Byte[apduLen];
             Buffer.BlockCopy(realBuf, indexEnd, apduBuf, 0, apduLen);
+            for (int i = 0; frame.CW_SC == 1 && i < apduLen; i++)
+                apduBuf[i] -= 0x33;
 
             frame.APDU = apduBuf.ToArray();
 
