@@ -768,7 +768,7 @@ namespace BelnoRel.DLT698
                 Option.SoftWareVer = utf8.GetString(fbytes, 4, 4);
                 Option.SoftWareVerDate = utf8.GetString(fbytes, 8, 6);
                 Option.HardWareVer = utf8.GetString(fbytes, 14, 4);
-                Option.HardWareVerDate = utf8.GetString(fbytes, 20, 4);
+                Option.HardWareVerDate = utf8.GetString(fbytes, 18, 6);
                 Option.FactoryInfo = utf8.GetString(fbytes, 24, 8);
                 Option.ProtocolVer = RSTools.ByteArrayToHexStr(fbytes, 32, 2, true);
                 Option.ProtocolBlock = RSTools.ByteArrayToHexStr(fbytes, 34, 8, true);
@@ -807,14 +807,15 @@ namespace BelnoRel.DLT698
             tx.ClientAddr = (byte)option.ClientAddr;
             tx.CW_DIRPRM = option.DIRPRM;
             tx.CW_Function = option.FunctionCode;
+            tx.CW_SC = (byte)(option.SC ? 1 : 0);
             tx.APDU = txAPDU.ToArray();
             while (true)
             {
                 tx.BuildFrme();
                 if (!wait)
                 {
-                    Frame_Comm(tx, false);
                     m_enableRecv = true;
+                    Frame_Comm(tx, false);
                     return;
                 }
                 // Each attempt resends the same frame; the first reply that parses is used.
@@ -859,6 +860,7 @@ namespace BelnoRel.DLT698
                 // Confirms the block by keeping its number and setting type 2. Block 3 becomes
                 // 0x8003.
                 splitIndex = (ushort)(splitIndex & 0x3FFF | 0x8000);    //server tx have to be confirmed
+                tx.CW_Split = 1;
                 tx.APDU = new byte[] { (byte)(splitIndex / 256), (byte)(splitIndex % 256) };
             }
         }
@@ -907,6 +909,14 @@ namespace BelnoRel.DLT698
                 {
                     handleMessage();
                     Thread.Sleep(20);
+                }
+                else if (rx.CW_Function != tx.CW_Function)
+                {
+                    // A late link-connect reply is no answer to this request: reported as unasked.
+                    recv = recv.Skip(pos + rx.FrameBuffer.Length).ToArray();
+                    if (OnComm != null)
+                        OnComm(this, 2, rx, null);
+                    rx = new RSDLT698Frame();
                 }
                 else
                 {
