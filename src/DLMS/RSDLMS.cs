@@ -633,7 +633,7 @@ namespace BelnoRel.DLMS
                     case RSAuthenLevel.Low:
                         {
                             //模拟器测试
-                            Buffer.BlockCopy(Encoding.UTF8.GetBytes(""), 0, m_apduTX, 0, 26);
+                            Buffer.BlockCopy(new byte[] { 0x60, 0x00, 0xA1, 0x09, 0x06, 0x07, 0x60, 0x85, 0x74, 0x05, 0x08, 0x01, 0x01, 0x8A, 0x02, 0x07, 0x80, 0x8B, 0x07, 0x60, 0x85, 0x74, 0x05, 0x08, 0x02, 0x01 }, 0, m_apduTX, 0, 26);
                             len = 26;
                             pwdlen = DLMSOption.Password.Length;
                             len = len + 18 + 4 + pwdlen;
@@ -643,13 +643,13 @@ namespace BelnoRel.DLMS
                             m_apduTX[26 + 2] = 0x80;
                             m_apduTX[26 + 3] = (byte)pwdlen;
                             Buffer.BlockCopy(Encoding.UTF8.GetBytes(DLMSOption.Password), 0, m_apduTX, 26 + 4, pwdlen);
-                            Buffer.BlockCopy(Encoding.UTF8.GetBytes(""), 0, m_apduTX, 26 + 4 + pwdlen, 18);
+                            Buffer.BlockCopy(new byte[] { 0xBE, 0x10, 0x04, 0x0E, 0x01, 0x00, 0x00, 0x00, 0x06, 0x5F, 0x1F, 0x04, 0x00, 0x00, 0x7E, 0x1F, 0xFF, 0xFF }, 0, m_apduTX, 26 + 4 + pwdlen, 18);
                         }
                         break;
                     case RSAuthenLevel.High:
                         {
                             //模拟器测试
-                            Buffer.BlockCopy(Encoding.UTF8.GetBytes(""), 0, m_apduTX, 0, 26);
+                            Buffer.BlockCopy(new byte[] { 0x60, 0x00, 0xA1, 0x09, 0x06, 0x07, 0x60, 0x85, 0x74, 0x05, 0x08, 0x01, 0x01, 0x8A, 0x02, 0x07, 0x80, 0x8B, 0x07, 0x60, 0x85, 0x74, 0x05, 0x08, 0x02, 0x02 }, 0, m_apduTX, 0, 26);
                             len = 26;
                             pwdlen = DLMSOption.Password.Length;
                             len = len + 18 + 4 + pwdlen;
@@ -659,7 +659,7 @@ namespace BelnoRel.DLMS
                             m_apduTX[26 + 2] = 0x80;
                             m_apduTX[26 + 3] = (byte)pwdlen;
                             Buffer.BlockCopy(Encoding.UTF8.GetBytes(DLMSOption.Password), 0, m_apduTX, 26 + 4, pwdlen);
-                            Buffer.BlockCopy(Encoding.UTF8.GetBytes(""), 0, m_apduTX, 26 + 4 + pwdlen, 18);
+                            Buffer.BlockCopy(new byte[] { 0xBE, 0x10, 0x04, 0x0E, 0x01, 0x00, 0x00, 0x00, 0x06, 0x5F, 0x1F, 0x04, 0x00, 0x00, 0x7E, 0x1F, 0xFF, 0xFF }, 0, m_apduTX, 26 + 4 + pwdlen, 18);
 
                         }
                         break;
@@ -726,6 +726,7 @@ namespace BelnoRel.DLMS
         //断开连接
         public void CosemRelese()
         {
+            m_working = true;
             try
             {
                 this.link_disconnect();
@@ -800,10 +801,10 @@ namespace BelnoRel.DLMS
                         }
                         else
                         {
-                            cosem.AccessResult = m_apduRX[3];
+                            cosem.AccessResult = m_apduRX[4];
                             cosem.DataRegionLen = 1;
-                            cosem.DataRegion[0] = m_apduRX[3];
-                            throw new Exception("COSEM GET responsed failed! Access Result = " + m_apduRX[3]);
+                            cosem.DataRegion[0] = m_apduRX[4];
+                            throw new Exception("COSEM GET responsed failed! Access Result = " + m_apduRX[4]);
                         }
                     }
                     //READ WITH BLOCK
