@@ -8,8 +8,6 @@ namespace BelnoRel.Stubs.Meter
 {
     public class RSMeter645 : RSMeterSession
     {
-        static readonly byte[] s_address = { 0x12, 0x90, 0x78, 0x56, 0x34, 0x12 };
-
         public RSMeter645(RSMeterRegisters registers) : base(registers)
         {
         }
@@ -45,13 +43,13 @@ namespace BelnoRel.Stubs.Meter
         void answer(byte[] frame)
         {
             byte[] addr = frame.Skip(1).Take(6).ToArray();
-            if (!addr.SequenceEqual(s_address) && !addr.All(b => b == 0xAA))
+            if (!addr.SequenceEqual(RSMeterRegisters.AddressBytes) && !addr.All(b => b == 0xAA))
                 return;
             byte c = frame[8];
             byte[] data = frame.Skip(10).Take(frame[9]).Select(b => (byte)(b - 0x33)).ToArray();
             uint di = data.Length >= 4 ? BitConverter.ToUInt32(data, 0) : 0;
             if (c == 0x13)
-                reply(0x93, s_address);
+                reply(0x93, RSMeterRegisters.AddressBytes);
             else if (c == 0x11 && m_reg.Dlt645.ContainsKey(di))
                 reply(0x91, data.Take(4).Concat(m_reg.Dlt645[di]).ToArray());
             else if (c == 0x14 && m_reg.Dlt645.ContainsKey(di) && data.Length == 12 + m_reg.Dlt645[di].Length)
@@ -66,7 +64,7 @@ namespace BelnoRel.Stubs.Meter
         void reply(byte c, byte[] data)
         {
             List<byte> f = new List<byte> { 0xFE, 0xFE, 0xFE, 0xFE, 0x68 };
-            f.AddRange(s_address);
+            f.AddRange(RSMeterRegisters.AddressBytes);
             f.Add(0x68);
             f.Add(c);
             f.Add((byte)data.Length);

@@ -8,6 +8,10 @@ namespace BelnoRel.Stubs.Meter
     public class RSMeterRegisters
     {
         public const string Address = "123456789012";
+        /// <summary>
+        /// The address as DL/T 645 and DL/T 698.45 carry it: low byte first.
+        /// </summary>
+        public static readonly byte[] AddressBytes = { 0x12, 0x90, 0x78, 0x56, 0x34, 0x12 };
 
         /// <summary>
         /// DL/T 645-2007: data identifier to data bytes as on the wire (low byte first, before +0x33).
