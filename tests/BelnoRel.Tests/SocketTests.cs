@@ -36,6 +36,14 @@ namespace BelnoRel.Tests
             return Encoding.UTF8.GetString(e.Buffer, e.Offset, e.BytesTransferred);
         }
 
+        /// <summary>
+        /// One send may be pending per token; PostSend refuses the next until it completes.
+        /// </summary>
+        void Post(RSSocketToken token, string text)
+        {
+            Assert.True(SpinWait.SpinUntil(() => m_server.PostSend(token, text), 2000));
+        }
+
         RSSocket Client()
         {
             RSSocket c = new RSSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -69,22 +77,22 @@ namespace BelnoRel.Tests
             Assert.True(client.PostSend("again"));
             Assert.Equal("server got again", Next());
 
-            Assert.True(m_server.PostSend(token, "world"));
+            Post(token, "world");
             byte[] buf = new byte[16];
             int n = client.WaitForData(buf, 2, 2000);
             Assert.Equal("world", Encoding.UTF8.GetString(buf, 2, n));
 
-            m_server.PostSend(token, "more");
+            Post(token, "more");
             SpinWait.SpinUntil(() => client.AvailableEx > 0, 2000);
             Assert.Equal(4, client.ReceiveEx(buf, 0, buf.Length));
             Assert.Equal("more", Encoding.UTF8.GetString(buf, 0, 4));
-            m_server.PostSend(token, "drop");
+            Post(token, "drop");
             SpinWait.SpinUntil(() => client.AvailableEx > 0, 2000);
             client.ClearAvailableEx();
             Assert.Equal(0, client.AvailableEx);
 
             client.OnReceive += (s, e) => m_events.Add("client got " + Text(e));
-            m_server.PostSend(token, "event");
+            Post(token, "event");
             Assert.Equal("client got event", Next());
 
             m_server.OnException += (s, msg) => m_events.Add(msg.Substring(0, 9));
