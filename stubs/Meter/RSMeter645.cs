@@ -14,28 +14,10 @@ namespace BelnoRel.Stubs.Meter
 
         protected override void Process()
         {
-            while (true)
+            byte[] frame;
+            while ((frame = TakeFrame(12, rx => rx[7] == 0x68 ? rx[9] + 12 : -1)) != null)
             {
-                int start = m_rx.IndexOf(0x68);
-                if (start < 0)
-                {
-                    m_rx.Clear();
-                    return;
-                }
-                m_rx.RemoveRange(0, start);
-                if (m_rx.Count < 12)
-                    return;
-                int len = m_rx[9];
-                if (m_rx[7] != 0x68 || (m_rx.Count >= len + 12 && m_rx[len + 11] != 0x16))
-                {
-                    m_rx.RemoveAt(0);
-                    continue;
-                }
-                if (m_rx.Count < len + 12)
-                    return;
-                byte[] frame = m_rx.GetRange(0, len + 12).ToArray();
-                m_rx.RemoveRange(0, len + 12);
-                if (RSMeterCheck.Sum(frame, 0, len + 10) == frame[len + 10])
+                if (RSMeterCheck.Sum(frame, 0, frame.Length - 2) == frame[frame.Length - 2])
                     answer(frame);
             }
         }

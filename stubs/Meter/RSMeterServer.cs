@@ -112,6 +112,38 @@ namespace BelnoRel.Stubs.Meter
 
         protected abstract void Process();
 
+        /// <summary>
+        /// Takes the next whole frame from 0x68 to 0x16 out of m_rx, skipping what comes before it;
+        /// null while none is whole. length tells a frame's size from its first head bytes, or -1
+        /// when they begin no frame.
+        /// </summary>
+        protected byte[] TakeFrame(int head, Func<List<byte>, int> length)
+        {
+            while (true)
+            {
+                int start = m_rx.IndexOf(0x68);
+                if (start < 0)
+                {
+                    m_rx.Clear();
+                    return null;
+                }
+                m_rx.RemoveRange(0, start);
+                if (m_rx.Count < head)
+                    return null;
+                int total = length(m_rx);
+                if (total < 0 || (m_rx.Count >= total && m_rx[total - 1] != 0x16))
+                {
+                    m_rx.RemoveAt(0);
+                    continue;
+                }
+                if (m_rx.Count < total)
+                    return null;
+                byte[] frame = m_rx.GetRange(0, total).ToArray();
+                m_rx.RemoveRange(0, total);
+                return frame;
+            }
+        }
+
         protected void Send(byte[] buf)
         {
             m_stream.Write(buf, 0, buf.Length);
