@@ -58,13 +58,13 @@ namespace BelnoRel.DLT645
             {
                 if (srcBuf[i] == '\x68')//协议规定的帧起始符
                 {
-                    if (len < (12 + i))
+                    if (offset + len < (12 + i))
                     {
                         return -1;
                     }
                     if (srcBuf[i + 7] == '\x68')//协议规定的帧起始符
                     {
-                        if (len < (srcBuf[i + 9] + 12 + i))
+                        if (offset + len < (srcBuf[i + 9] + 12 + i))
                         {
                             return -1;
                         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using BelnoRel.DLMS;
@@ -46,6 +47,11 @@ namespace BelnoRel.Tests
             rx.Handle33 = false;
             rx.ToFrame(buf, 0, buf.Length);
             Assert.Equal("33 33 34 33", rx.GetDataString());
+
+            byte[] shifted = new byte[3 + buf.Length];
+            Buffer.BlockCopy(buf, 0, shifted, 3, buf.Length);
+            Assert.Equal(7, new RSFrame645().ToFrame(shifted, 3, buf.Length));
+            Assert.Equal(-1, new RSFrame645().ToFrame(shifted, 3, buf.Length - 1));
 
             buf[18]++;
             Assert.Equal(-1, new RSFrame645().ToFrame(buf, 0, buf.Length));
