@@ -541,9 +541,17 @@ namespace BelnoRel.DLT698
             ClientSendFrameMax = Convert.ToInt32(current.Element("ClientSendFrameMax").Value);
             ClientRecvFrameMaxWindow = Convert.ToInt32(current.Element("ClientRecvFrameMaxWindow").Value);
             ClientAPDUMax = Convert.ToInt32(current.Element("ClientAPDUMax").Value);
+            DIRPRM = (RSDLT698_DIRPRM)Enum.Parse(typeof(RSDLT698_DIRPRM), (string)current.Element("DIRPRM").Value);
+            FunctionCode = (RSDLT698_Function)Enum.Parse(typeof(RSDLT698_Function), (string)current.Element("FunctionCode").Value);
+            SC = Convert.ToBoolean(current.Element("SC").Value);
+            TimeDelayUnit = Convert.ToInt32(current.Element("TimeDelayUnit").Value);
+            TimeDelayInterval = Convert.ToInt32(current.Element("TimeDelayInterval").Value);
+            SplitFrameFirstSeq = Convert.ToInt32(current.Element("SplitFrameFirstSeq").Value);
             WaitTimeout = Convert.ToInt32(current.Element("WaitTimeout").Value);
             Attempt = Convert.ToInt32(current.Element("Attempt").Value);
             Blocking = Convert.ToBoolean(current.Element("Blocking").Value);
+            DTUBirdge = Convert.ToBoolean(current.Element("DTUBirdge").Value);
+            DTUID = (string)current.Element("DTUID");
         }
     }
 }

@@ -150,6 +150,14 @@ namespace BelnoRel.Tests
             option.UserTimeStamp = true;
             option.WaitTimeout = 1234;
             option.FactoryCode = "SKIP";
+            option.DIRPRM = RSDLT698_DIRPRM.Server_Response;
+            option.FunctionCode = RSDLT698_Function.LinkConnect;
+            option.SC = true;
+            option.TimeDelayUnit = 1;
+            option.TimeDelayInterval = 300;
+            option.SplitFrameFirstSeq = 1;
+            option.DTUBirdge = true;
+            option.DTUID = "DTU-7";
             string file = TempFile();
             option.SaveConfig(file);
             Assert.DoesNotContain("FactoryCode", File.ReadAllText(file));
@@ -163,6 +171,12 @@ namespace BelnoRel.Tests
             Assert.Equal(RSDLT698_ServerPriority.High_Priority, back.ServerPriority);
             Assert.True(back.UserTimeStamp);
             Assert.Equal(1234, back.WaitTimeout);
+            Assert.Equal(RSDLT698_DIRPRM.Server_Response, back.DIRPRM);
+            Assert.Equal(RSDLT698_Function.LinkConnect, back.FunctionCode);
+            Assert.True(back.SC);
+            Assert.Equal(new[] { 1, 300, 1 }, new[] { back.TimeDelayUnit, back.TimeDelayInterval, back.SplitFrameFirstSeq });
+            Assert.True(back.DTUBirdge);
+            Assert.Equal("DTU-7", back.DTUID);
 
             back.ServerFirstSeq = 63;
             Assert.Equal(0xBF, back.GetPIID());
