@@ -11,7 +11,6 @@ namespace BelnoRel.Stubs.Meter
 {
     public class RSMeterDLMS : RSMeterSession
     {
-        const int BlockSize = 127;
         byte m_recvSeq, m_sendSeq;
         byte[] m_blocks;
 
@@ -187,11 +186,15 @@ namespace BelnoRel.Stubs.Meter
 
         byte[] block(byte invoke, int number)
         {
-            int count = m_blocks == null ? 0 : (m_blocks.Length + BlockSize - 1) / BlockSize;
+            int size = m_reg.CosemBlockSize;
+            int count = m_blocks == null ? 0 : (m_blocks.Length + size - 1) / size;
             if (number > count)
                 return new byte[] { 0xC4, 0x02, invoke, 0x01, (byte)(number >> 24), (byte)(number >> 16), (byte)(number >> 8), (byte)number, 0x01, 0x04 };
-            byte[] part = m_blocks.Skip((number - 1) * BlockSize).Take(BlockSize).ToArray();
-            List<byte> r = new List<byte> { 0xC4, 0x02, invoke, (byte)(number == count ? 1 : 0), (byte)(number >> 24), (byte)(number >> 16), (byte)(number >> 8), (byte)number, 0x00, (byte)part.Length };
+            byte[] part = m_blocks.Skip((number - 1) * size).Take(size).ToArray();
+            List<byte> r = new List<byte> { 0xC4, 0x02, invoke, (byte)(number == count ? 1 : 0), (byte)(number >> 24), (byte)(number >> 16), (byte)(number >> 8), (byte)number, 0x00 };
+            if (part.Length > 127)
+                r.Add(0x81);
+            r.Add((byte)part.Length);
             r.AddRange(part);
             return r.ToArray();
         }

@@ -68,7 +68,7 @@ namespace BelnoRel.Stubs.Meter
                 if (rx[3] == '1')
                 {
                     m_state = State.Password;
-                    sendBlock(SOH, "P0" + STX + "(5A3C)");
+                    sendBlock(SOH, "P0" + STX + "(" + m_reg.IecSeed + ")");
                 }
                 else
                 {

@@ -61,6 +61,11 @@ namespace BelnoRel.Stubs.Meter
         };
         public readonly HashSet<string> CosemSettable = new HashSet<string> { "8|0.0.1.0.0.255|2" };
         public const string CosemPassword = "12345678";
+        /// <summary>
+        /// Raw data bytes a GET-Response-With-Datablock block carries at most; above 127 the block
+        /// length takes the two-byte form 0x81 n.
+        /// </summary>
+        public int CosemBlockSize = 127;
 
         /// <summary>
         /// IEC 62056-21: data set address to value, in readout order; 0.1.0 counts billing resets.
@@ -75,6 +80,10 @@ namespace BelnoRel.Stubs.Meter
         };
         public readonly Dictionary<string, string> IecProgOnly = new Dictionary<string, string> { { "0.1.0", "00" } };
         public const string IecPassword = "00000000";
+        /// <summary>
+        /// What P0 sends in programming mode before the password.
+        /// </summary>
+        public string IecSeed = "5A3C";
 
         static byte[] Octets(byte[] value)
         {
