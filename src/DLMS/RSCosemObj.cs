@@ -148,7 +148,7 @@ namespace BelnoRel.DLMS
                         }
                         DataType = type;
                         TypeLen = 2;
-                        Value = buf[1] * 256 + buf[2];
+                        Value = type == RSDLMSDataType.DLMS_DATA_TYPE_INT16 ? (short)(buf[1] * 256 + buf[2]) : buf[1] * 256 + buf[2];
                         return TypeLen + 1;
                     }
 
@@ -235,7 +235,7 @@ namespace BelnoRel.DLMS
                     offset = 2;
                     foreach (RSCosemData d in ArrayValue)
                     {
-                        byte[] tb = new byte[256];
+                        byte[] tb = new byte[d.GetDataBufferLen()];
                         res = d.DataToBuffer(tb);
                         if (res == 0)
                         {
@@ -253,7 +253,7 @@ namespace BelnoRel.DLMS
                     offset = 2;
                     foreach (RSCosemData d in StructValue)
                     {
-                        byte[] tb = new byte[256];
+                        byte[] tb = new byte[d.GetDataBufferLen()];
                         res = d.DataToBuffer(tb);
                         if (res == 0)
                         {
@@ -298,16 +298,16 @@ namespace BelnoRel.DLMS
                 case RSDLMSDataType.DLMS_DATA_TYPE_INT16:
                 case RSDLMSDataType.DLMS_DATA_TYPE_UINT16:
                     buf[0] = (byte)type;
-                    buf[1] = (byte)((int)Value / 256);
+                    buf[1] = (byte)((int)Value >> 8);
                     buf[2] = (byte)((int)Value % 256);
                     return TypeLen + 1;
 
                 case RSDLMSDataType.DLMS_DATA_TYPE_INT32:
                 case RSDLMSDataType.DLMS_DATA_TYPE_UINT32:
                     buf[0] = (byte)type;
-                    buf[1] = (byte)((int)Value / 256 / 256 / 256);
-                    buf[2] = (byte)((int)Value / 256 / 256);
-                    buf[3] = (byte)((int)Value / 256);
+                    buf[1] = (byte)((int)Value >> 24);
+                    buf[2] = (byte)((int)Value >> 16);
+                    buf[3] = (byte)((int)Value >> 8);
                     buf[4] = (byte)((int)Value % 256);
                     return TypeLen + 1;
 

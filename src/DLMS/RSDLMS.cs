@@ -34,13 +34,13 @@ namespace BelnoRel.DLMS
 
                 byte secondByteOfAddress;
                 int iAddrLen = 0;
-                logicaAddr = (byte)(LogicalAddr << 1);
+                logicaAddr = (UInt16)(LogicalAddr << 1);
 
                 secondByteOfAddress = (byte)logicaAddr;
-                logicaAddr = (byte)( (logicaAddr / 256 << 1) * 256 + secondByteOfAddress);
-                phypsicaldAddr = (byte)(PhysicalAddr << 1);
+                logicaAddr = (UInt16)( (logicaAddr / 256 << 1) * 256 + secondByteOfAddress);
+                phypsicaldAddr = (UInt16)(PhysicalAddr << 1);
                 secondByteOfAddress = (byte)(phypsicaldAddr+1);
-                phypsicaldAddr = (byte)( (phypsicaldAddr / 256 << 1) * 256 + secondByteOfAddress);
+                phypsicaldAddr = (UInt16)( (phypsicaldAddr / 256 << 1) * 256 + secondByteOfAddress);
                 
                 if (LogicalAddr == 0)
                 {
@@ -59,7 +59,7 @@ namespace BelnoRel.DLMS
                 }
                 else
                 {
-                    if(LogicalAddr>0xff || PhysicalAddr>0xff)
+                    if(logicaAddr>0xff || phypsicaldAddr>0xff)
                     {
                         addr[0] = (byte)(logicaAddr / 256);
                         addr[1] = (byte)(logicaAddr % 256);
@@ -820,7 +820,8 @@ namespace BelnoRel.DLMS
                             byte[] request = new byte[4];
                             Buffer.BlockCopy(m_apduRX, 4, request, 0, 4);
                             //CSOEM offset                                
-                            int offset = len - 3 - 4 - 3;
+                            int head = m_apduRX[9] > 0x80 ? 10 + (m_apduRX[9] & 0x7F) : 10;
+                            int offset = len - head;
                             if (offset < 0)
                             {
                                 throw new Exception("COSEM_ERROR_RESPONSED!");
@@ -833,7 +834,7 @@ namespace BelnoRel.DLMS
                                 cosem.DataRegion = new byte[cosem.DataRegionLen + 4];
                                 Buffer.BlockCopy(tmpbuff, 0, cosem.DataRegion, 0, tmpbuff.Length);
                             }
-                            Buffer.BlockCopy(m_apduRX, 10, cosem.DataRegion, cosem.DataRegionLen - offset, offset);
+                            Buffer.BlockCopy(m_apduRX, head, cosem.DataRegion, cosem.DataRegionLen - offset, offset);
                             if (lastblock == 1)
                             {
                                 bResult = true;
@@ -849,7 +850,7 @@ namespace BelnoRel.DLMS
                             }
                         } while ((len = this.link_comm(m_apduTX, len, m_apduRX)) != 0);
 
-                        if (len == 0)
+                        if (len == 0 || !m_working)
                             throw new Exception("lin communication failed!");
                         bResult = true;
                         break;

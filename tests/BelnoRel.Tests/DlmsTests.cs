@@ -89,6 +89,12 @@ namespace BelnoRel.Tests
             Assert.Equal(8, m_comm.Count);
             Assert.Null(m_dlms.LastErrorMsg);
 
+            m_dlms.DLMSOption.PhysicalServer = 200;
+            m_comm.Clear();
+            OpenGetRelease();
+            Assert.StartsWith("tx 7E A0 08 02 91 21 93", m_comm[0]);
+            m_dlms.DLMSOption.PhysicalServer = 1;
+
             using (SerialLine line = new SerialLine(m_meter.Port))
             {
                 m_dlms.DLMSOption.Media = RSMediaType.Serial;
@@ -127,6 +133,8 @@ namespace BelnoRel.Tests
             Assert.Equal(20, profile.ArrayValue.Count);
             Assert.Equal(121900, profile.ArrayValue[19].StructValue[1].Value);
             Assert.Contains(m_comm, c => c.Contains("C0 02 81 00 00 00 03"));
+            m_meter.Registers.CosemBlockSize = 200;
+            Assert.Equal(121900, Get(7, "1.0.99.1.0.255", 2).ArrayValue[19].StructValue[1].Value);
 
             RSCosemObject unknown = Cosem(3, "1.0.2.8.0.255", 2);
             Assert.False(m_dlms.CosemGet(unknown));

@@ -165,13 +165,14 @@ namespace BelnoRel.Tests
         [Fact]
         public void CosemDataDecodesAndEncodes()
         {
-            byte[] buf = { 0x02, 0x03, 0x06, 0x00, 0x01, 0xE2, 0x40, 0x09, 0x02, 0xAB, 0xCD, 0x02, 0x02, 0x0F, 0xFE, 0x16, 0x1E };
+            byte[] buf = { 0x02, 0x05, 0x06, 0x00, 0x01, 0xE2, 0x40, 0x09, 0x02, 0xAB, 0xCD, 0x02, 0x02, 0x0F, 0xFE, 0x16, 0x1E, 0x10, 0xFF, 0xFE, 0x05, 0xFF, 0xFF, 0xFF, 0xFB };
             RSCosemData d = new RSCosemData();
             Assert.Equal(buf.Length, d.BufferToData(buf));
             Assert.Equal(RSDLMSDataType.DLMS_DATA_TYPE_STRUCTURE, d.DataType);
             Assert.Equal(123456, d.StructValue[0].Value);
             Assert.Equal(new byte[] { 0xAB, 0xCD }, d.StructValue[1].Value);
             Assert.Equal((byte)0x1E, d.StructValue[2].StructValue[1].Value);
+            Assert.Equal(-2, d.StructValue[3].Value);
             Assert.Equal(buf.Length, d.GetDataBufferLen());
             byte[] back = new byte[64];
             Assert.Equal(buf.Length, d.DataToBuffer(back));
