@@ -39,6 +39,12 @@ namespace BelnoRel.DLT645
             Serial.BaudRate = 9600;//波特率
             Serial.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(OnSerialComm);
         }
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Serial.Dispose();
+            base.Dispose(disposing);
+        }
         /// <summary>
         /// 清空接收缓冲区
         /// </summary>
