@@ -342,7 +342,7 @@ namespace BelnoRel.DLT698
                 // The caller's address is restored even when the read throws.
                 Option.ServerAddr = addr;
             }
-            if (!ok)
+            if (!ok || property.Data == null)
                 return "";
 
             string id = RSTools.ByteArrayToHexStr(property.Data.ValueBuffer, false);
@@ -792,8 +792,8 @@ namespace BelnoRel.DLT698
 
         /// <summary>
         /// Sends one APDU and collects the reply APDU into rxAPDU. rxAPDU is left empty on timeout,
-        /// on a reply from a different server address, or on a malformed split frame, so callers
-        /// treat an empty list as a timeout.
+        /// on a reply from a different server address (any address answers the wildcard
+        /// AAAAAAAAAAAA), or on a malformed split frame, so callers treat an empty list as a timeout.
         /// </summary>
         public void APDU_Comm(List<byte> txAPDU, List<byte> rxAPDU, bool wait = true)
         {
@@ -827,11 +827,13 @@ namespace BelnoRel.DLT698
                 }
                 if (rx == null)
                 {
+                    rxAPDU.Clear();
                     m_enableRecv = true;
                     return;
                 }
-                if (rx.ServerAddr != option.ServerAddr)
+                if (rx.ServerAddr != option.ServerAddr && option.ServerAddr != "AAAAAAAAAAAA")
                 {
+                    rxAPDU.Clear();
                     m_enableRecv = true;
                     return;
                 }
@@ -843,6 +845,7 @@ namespace BelnoRel.DLT698
                 }
                 if (rx.APDU == null || rx.APDU.Length < 2)
                 {
+                    rxAPDU.Clear();
                     m_enableRecv = true;
                     return;
                 }

@@ -317,7 +317,7 @@ namespace BelnoRel.DLT698
                     this.DataBuffer = new byte[6];
                     this.ValueLen = 5;
                     this.DataBuffer[0] = (byte)this.DataType;
-                    DateTime time2 = DateTime.Parse(this.EditValue);
+                    DateTime time2 = DateTime.Parse(this.EditValue.Split(',')[0]);
                     byte[] tmpByteBuf2 = new byte[5];
                     tmpByteBuf2[0] = (byte)(time2.Year / 256);
                     tmpByteBuf2[1] = (byte)(time2.Year % 256);
@@ -402,7 +402,7 @@ namespace BelnoRel.DLT698
                     Buffer.BlockCopy(tmpBuf2, 0, this.DataBuffer, 2, this.ValueLen);
                     return DataBuffer;                    
                 case RSDLT698_DataType.DLT698_DATA_TYPE_SCALER_UINT:                    
-                    byte scaler = Convert.ToByte(this.EditValue.Split(',')[0]);
+                    byte scaler = (byte)Convert.ToSByte(this.EditValue.Split(',')[0]);
                     byte unit = Convert.ToByte(this.EditValue.Split(',')[1]);
                     this.ValueLen = 2;
                     this.ValueBuffer = new byte[2];
@@ -634,7 +634,7 @@ namespace BelnoRel.DLT698
                     dataObj.ValueBuffer = new byte[dataObj.ValueLen];
                     Buffer.BlockCopy(buf, 1, dataObj.ValueBuffer, 0, dataObj.ValueLen);
                     byte[] dtBuf = dataObj.ValueBuffer;
-                    dataObj.EditValue = string.Format("{0:D2}-{1:D2}-{2:D2} {3:D2}:{4:D2}:{5:D2}-{6},week:{7}", dtBuf[0] * 256 + dtBuf[1], dtBuf[2], dtBuf[3], dtBuf[5], dtBuf[6], dtBuf[7], dtBuf[8] * 256 + dtBuf[9], dtBuf[4]);
+                    dataObj.EditValue = string.Format("{0:D2}-{1:D2}-{2:D2} {3:D2}:{4:D2}:{5:D2},{6},week:{7}", dtBuf[0] * 256 + dtBuf[1], dtBuf[2], dtBuf[3], dtBuf[5], dtBuf[6], dtBuf[7], dtBuf[8] * 256 + dtBuf[9], dtBuf[4]);
                     dataObj.DataBuffer = new byte[dataObj.ValueLen + 1];
                     Buffer.BlockCopy(buf, 0, dataObj.DataBuffer, 0, dataObj.ValueLen + 1);
                     return dataObj;
@@ -723,7 +723,8 @@ namespace BelnoRel.DLT698
                 case RSDLT698_DataType.DLT698_DATA_TYPE_NULL:
                     dataObj.DataType = dataType;
                     dataObj.ValueLen = 0;
-                    return null;
+                    dataObj.DataBuffer = new byte[1];
+                    return dataObj;
                 default:
                     dataObj.DataType = RSDLT698_DataType.DLT698_DATA_TYPE_NONE;
                     dataObj.ValueLen = 0;

@@ -159,7 +159,7 @@ namespace BelnoRel.DLT698
                         dataLen = (src[i + 2] & 63) * 256 + src[i + 1];
                         if (srcLen < dataLen + 2 + i)
                         {
-                            return -1;
+                            continue;
                         }
                         if (src[i + dataLen + 1] == 0x16)
                         {

@@ -294,7 +294,7 @@ namespace BelnoRel.Tests
             m_dlt.DoMac += (s, mac) =>
             {
                 if (mac.Flag == 2)
-                    pending = replies.Dequeue();
+                    pending = replies.Count > 0 ? replies.Dequeue() : null;
                 mac.RxBuf = mac.Flag == 3 ? pending : null;
                 if (mac.Flag == 3)
                     pending = null;
@@ -305,6 +305,13 @@ namespace BelnoRel.Tests
             Assert.Equal(new byte[] { 0x80, 0x00 }, Sent(1).APDU);
             Assert.Equal(new byte[] { 0x80, 0x01 }, Sent(2).APDU);
             Assert.Equal(1, Sent(2).CW_Split);
+
+            replies.Enqueue(new RSDLT698Frame { ServerAddr = "123456789012", CW_DIRPRM = RSDLT698_DIRPRM.Server_Response, APDU = apdu }.BuildFrme());
+            Assert.Equal("123456789012", m_dlt.ReadServerAddr());
+
+            replies.Enqueue(new RSDLT698Frame { ServerAddr = "123456789012", CW_DIRPRM = RSDLT698_DIRPRM.Server_Response, CW_Split = 1, APDU = new byte[] { 0x00, 0x00 }.Concat(apdu.Take(12)).ToArray() }.BuildFrme());
+            m_dlt.Option.WaitTimeout = 200;
+            Assert.Equal("link layer wait timeout!", Assert.Throws<Exception>(() => m_dlt.GetNormal(Property("40010200"))).Message);
         }
     }
 }

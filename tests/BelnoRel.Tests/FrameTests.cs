@@ -118,7 +118,7 @@ namespace BelnoRel.Tests
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_UINT32, "4000000000", "4000000000")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_INT64, "-5000000000", "-5000000000")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_UINT64, "18000000000000000000", "18000000000000000000")]
-        [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_DATETIME, "2026-12-13 08:09:10,500", "2026-12-13 08:09:10-500,week:0")]
+        [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_DATETIME, "2026-12-13 08:09:10,500", "2026-12-13 08:09:10,500,week:0")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_DATE, "2026-12-13", "2026-12-13,week:0")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_TIME, "08:09:10", "08:09:10")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_DATETIME_S, "2026-12-13 08:09:10", "2026-12-13 08:09:10")]
@@ -126,7 +126,7 @@ namespace BelnoRel.Tests
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_OAD, "40010200", "40 01 02 00")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_TI, "1,300", "1,300")]
         [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_TSA, "05 12 34", "05 12 34")]
-        [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_SCALER_UINT, "254,30", "-2,30")]
+        [InlineData(RSDLT698_DataType.DLT698_DATA_TYPE_SCALER_UINT, "-2,30", "-2,30")]
         public void Data698RoundTrips(RSDLT698_DataType type, string value, string picked)
         {
             RSDLT698Data d = new RSDLT698Data(type);
@@ -137,6 +137,7 @@ namespace BelnoRel.Tests
             Assert.Equal(type, p.DataType);
             Assert.Equal(picked, p.EditValue);
             Assert.Equal(buf, p.DataBuffer);
+            Assert.Equal(buf, p.BuildDataBuffer());
         }
 
         [Fact]
@@ -156,7 +157,8 @@ namespace BelnoRel.Tests
             Assert.Equal(new byte[] { 0x01, 0x02, 0x02, 0x02, 0x12, 0x00, 0x07, 0x09, 0x81, 0xC8, 0xAA }, new List<byte>(buf).GetRange(0, 11).ToArray());
 
             RSDLT698Data p = RSDLT698Data.PickDataObject(buf);
-            Assert.Single(p.DataList);
+            Assert.Equal(2, p.DataList.Count);
+            Assert.Equal(buf, p.DataBuffer);
             Assert.Equal("7", p.DataList[0].DataList[0].EditValue);
             Assert.Equal(200, p.DataList[0].DataList[1].ValueLen);
             Assert.Equal(2, p.DataList[0].DataList[1].DataIndex);
