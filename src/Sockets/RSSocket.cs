@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Net.Sockets;
@@ -39,6 +40,7 @@ namespace BelnoRel.Sockets
         SocketAsyncEventArgs m_sendEventArg;
         SocketAsyncEventArgs m_recvEventArg;
         bool m_outSend;
+        bool m_resend;
         bool m_closed;
 
         void onIOCompletedEvent(object sender, SocketAsyncEventArgs e)
@@ -123,21 +125,24 @@ namespace BelnoRel.Sockets
         {
             if (e.BytesTransferred > 0 && e.SocketError == SocketError.Success)
             {
-                // ReceiveEx reads m_asyncAvailable under the same lock. A later completion
-                // overwrites the count, it does not add to it, because each receive reuses the
-                // same buffer from offset 0.
+                // ReceiveEx takes from m_asyncData under the same lock. Each completion is added
+                // to what is not taken yet; past one receive buffer's worth the oldest bytes go.
                 lock (this)
                 {
-                    m_asyncAvailable = e.BytesTransferred;
+                    m_asyncData.AddRange(e.Buffer.Skip(e.Offset).Take(e.BytesTransferred));
+                    if (m_asyncData.Count > e.Buffer.Length)
+                        m_asyncData.RemoveRange(0, m_asyncData.Count - e.Buffer.Length);
+                    m_asyncAvailable = m_asyncData.Count;
                 }
                 
-                if (OnReceive != null)
+                EventHandler<SocketAsyncEventArgs> onReceive = OnReceive;
+                if (onReceive != null)
                 {
                     RSSocket s = e.UserToken as RSSocket;
-                    OnReceive(s, e);
+                    onReceive(s, e);
                 }
-                // The next receive reuses the same buffer, so OnReceive handlers and callers of
-                // ReceiveEx must take the data out before new data overwrites it.
+                // The next receive reuses the same buffer, so OnReceive handlers must take the
+                // data out of e before new data overwrites it.
                 if (!m_closed)
                 {
                     if (!this.ReceiveAsync(e))
@@ -179,13 +184,18 @@ namespace BelnoRel.Sockets
             else
             {
                 //rebuild sendto
+                // On failure the same bytes are resent once to the same endpoint with a fresh args
+                // object; when that fails too, m_outSend is cleared and the send gives up.
+                if (m_resend)
+                {
+                    this.m_outSend = false;
+                    return false;
+                }
+                m_resend = true;
                 SocketAsyncEventArgs newResend = new SocketAsyncEventArgs();
-                // On failure the same bytes are resent to the same endpoint with a fresh args
-                // object, using the whole buffer rather than the original offset and length, and
-                // retrying with no limit. m_outSend stays true until a send succeeds.
                 newResend.Completed += new EventHandler<SocketAsyncEventArgs>(onIOCompletedEvent);
                 newResend.UserToken = this;
-                newResend.SetBuffer(e.Buffer, 0, e.Buffer.Length);
+                newResend.SetBuffer(e.Buffer, e.Offset, e.Count);
                 newResend.RemoteEndPoint = e.RemoteEndPoint;
                 m_sendEventArg = newResend;
                 if (!this.SendToAsync(newResend))
@@ -205,7 +215,7 @@ namespace BelnoRel.Sockets
                     RSSocket s = e.UserToken as RSSocket;
                     OnReceiveFrom(s, e);
                 }
-                if (!this.ReceiveFromAsync(e))
+                if (!m_closed && !this.ReceiveFromAsync(e))
                     processReceiveFrom(e);
             }
             else
@@ -234,8 +244,8 @@ namespace BelnoRel.Sockets
         }
         private bool m_asyncRecv;
         /// <summary>
-        /// In async mode this is the byte count of the last completed receive that has not been
-        /// taken yet, not what the OS has queued.
+        /// In async mode this is the byte count received and not taken yet (one receive buffer's
+        /// worth at most), not what the OS has queued.
         /// </summary>
         public int AvailableEx
         {
@@ -250,7 +260,11 @@ namespace BelnoRel.Sockets
 
         public void ClearAvailableEx()
         {
-            m_asyncAvailable = 0;
+            lock (this)
+            {
+                m_asyncData.Clear();
+                m_asyncAvailable = 0;
+            }
             if (!m_asyncRecv)
             {
                 if (Available > 0)
@@ -279,6 +293,7 @@ namespace BelnoRel.Sockets
             m_recvEventArg.SetBuffer(new byte[ReceiveBufferSize], 0, ReceiveBufferSize);
             m_recvEventArg.Completed += new EventHandler<SocketAsyncEventArgs>(onIOCompletedEvent);
             m_recvEventArg.UserToken = this;
+            m_asyncData = new List<byte>();
             if (addressFamily == AddressFamily.InterNetwork)
             {
                 // The wildcard endpoint only tells ReceiveFromAsync which address family to
@@ -293,11 +308,11 @@ namespace BelnoRel.Sockets
         }
         public new void Close()
         {
-            base.Close();
-            // Close clears the async flags after closing, so a pending receive that completes as
-            // aborted sees m_closed already set.
-            m_asyncRecv = false;
+            // m_closed is set before closing, so a receive that completes meanwhile does not post
+            // the next one on the closed socket.
             m_closed = true;
+            base.Close();
+            m_asyncRecv = false;
         }
         protected override void Dispose(bool disposing)
         {
@@ -323,6 +338,7 @@ namespace BelnoRel.Sockets
             ConnectEx(remoteEP);
         }
         private int m_asyncAvailable;
+        private List<byte> m_asyncData;
 
         public int ReceiveEx(byte[] buffer, int offset, int size)
         {
@@ -345,12 +361,11 @@ namespace BelnoRel.Sockets
                 }
                 lock (this)
                 {
-                    // In async mode the caller's size is overwritten by the buffered count, so a
-                    // buffer that is too small for it throws in BlockCopy, even after size passed
-                    // the check above.
-                    size = m_asyncAvailable;
-                    Buffer.BlockCopy(m_recvEventArg.Buffer, 0, buffer, offset, size);
-                    m_asyncAvailable = 0;
+                    // At most size bytes are taken; the rest stays for the next call.
+                    size = Math.Min(size, m_asyncAvailable);
+                    m_asyncData.CopyTo(0, buffer, offset, size);
+                    m_asyncData.RemoveRange(0, size);
+                    m_asyncAvailable = m_asyncData.Count;
                     nums = size;
                 }
             }
@@ -363,10 +378,10 @@ namespace BelnoRel.Sockets
             return nums;
         }
         /// <summary>
-        /// OnReceive subscribers are detached while waiting, though the async receive loop keeps
-        /// running and overwriting the buffer. The timeout works in 20 ms steps as on the serial
-        /// port. handleMessage is called each step to pump messages; the copy starts at offset in
-        /// recv, with no length check beyond ReceiveEx's.
+        /// OnReceive subscribers are detached while waiting and put back after it, even when
+        /// ReceiveEx throws; the async receive loop keeps running. The timeout works in 20 ms
+        /// steps as on the serial port. handleMessage is called each step to pump messages; the
+        /// copy starts at offset in recv, with no length check beyond ReceiveEx's.
         /// </summary>
         public int WaitForData(byte[] recv, int offset, int millisecondsTimeout, EventHandler handleMessage = null)
         {
@@ -375,27 +390,33 @@ namespace BelnoRel.Sockets
             int count = 0;
             EventHandler<SocketAsyncEventArgs> h = this.OnReceive;
             this.OnReceive = null;
-            while (alltime <= millisecondsTimeout)
+            try
             {
-                if (m_stop)
-                    break;
-                if (AvailableEx > 0)
+                while (alltime <= millisecondsTimeout)
                 {
-                    count = ReceiveEx(recv, offset, AvailableEx);
-                    break;
-                }
-                if (handleMessage != null)
-                    handleMessage(this, null);
-                Thread.Sleep(20);
-                alltime += 20;
-                if (AvailableEx > 0)
-                {
-                    count = ReceiveEx(recv, offset, AvailableEx);
-                    break;
-                }
+                    if (m_stop)
+                        break;
+                    if (AvailableEx > 0)
+                    {
+                        count = ReceiveEx(recv, offset, AvailableEx);
+                        break;
+                    }
+                    if (handleMessage != null)
+                        handleMessage(this, null);
+                    Thread.Sleep(20);
+                    alltime += 20;
+                    if (AvailableEx > 0)
+                    {
+                        count = ReceiveEx(recv, offset, AvailableEx);
+                        break;
+                    }
 
+                }
             }
-            this.OnReceive = h;
+            finally
+            {
+                this.OnReceive = h;
+            }
             return count;
         }
         /// <summary>
@@ -480,6 +501,7 @@ namespace BelnoRel.Sockets
             else
             {
                 this.m_outSend = true;
+                m_resend = false;
                 this.m_sendEventArg.SetBuffer(buffer, offset, len);
                 this.m_sendEventArg.RemoteEndPoint = remoteEndPoint;
                 if (!this.SendToAsync(m_sendEventArg))

@@ -241,10 +241,13 @@ namespace BelnoRel.Sockets
             // 把发送对象放回缓存，以备重复利用
             RSSocketToken m_listenSocket = m_listenToken;
             // Locks on m_listenToken, the same object PostSendTo locks on, so the pool list is
-            // never changed from two threads at once.
-            lock (m_listenSocket)
+            // never changed from two threads at once. After Stop there is no pool to return to.
+            if (m_listenSocket != null)
             {
-                m_sendtoList.Add(e);
+                lock (m_listenSocket)
+                {
+                    m_sendtoList.Add(e);
+                }
             }
 
             try

@@ -86,6 +86,13 @@ namespace BelnoRel.Tests
             SpinWait.SpinUntil(() => client.AvailableEx > 0, 2000);
             Assert.Equal(4, client.ReceiveEx(buf, 0, buf.Length));
             Assert.Equal("more", Encoding.UTF8.GetString(buf, 0, 4));
+            Post(token, "one");
+            SpinWait.SpinUntil(() => client.AvailableEx == 3, 2000);
+            Post(token, "two");
+            SpinWait.SpinUntil(() => client.AvailableEx == 6, 2000);
+            Assert.Equal(4, client.ReceiveEx(buf, 0, 4));
+            Assert.Equal(2, client.ReceiveEx(buf, 4, 12));
+            Assert.Equal("onetwo", Encoding.UTF8.GetString(buf, 0, 6));
             Post(token, "drop");
             SpinWait.SpinUntil(() => client.AvailableEx > 0, 2000);
             client.ClearAvailableEx();
@@ -143,7 +150,8 @@ namespace BelnoRel.Tests
 
             RSSocket client = new RSSocket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             client.OnReceiveFrom += (s, e) => m_events.Add("client got " + Text(e) + " from " + e.RemoteEndPoint);
-            Assert.True(client.PostSendTo("ping", "127.0.0.1", m_port));
+            Assert.True(client.PostSendTo("lost", "255.255.255.255", m_port));
+            Assert.True(SpinWait.SpinUntil(() => client.PostSendTo("ping", "127.0.0.1", m_port), 2000));
             Assert.Equal("server got ping", Next());
             Assert.Equal("client got pong from 127.0.0.1:" + m_port, Next());
         }
