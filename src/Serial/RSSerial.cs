@@ -249,35 +249,41 @@ namespace BelnoRel.Serial
            
             m_stop = false;
            
-            while (alltime <= timeout)
+            try
             {
-                if (m_stop)
-                    break;
-                // Reads only once the full count is buffered, so a partial arrival still ends in 0
-                // when the time runs out.
-                if (this.BytesToRead >= count)
+                while (alltime <= timeout)
                 {
-                    count = this.Read(buffer, offset, count);
-                    DataReceived = h;
-                    return count;
-                }
-                // DoEvents keeps the UI responsive while waiting, but it can also run other
-                // handlers, including ones that call back into this port.
-                if (!Blocking)
-                    Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-                alltime += 20;
-                // The second check after sleeping lets data that arrived in the final step be
-                // picked up before the loop condition ends the wait.
-                if (this.BytesToRead >= count)
-                {
-                    count = this.Read(buffer, offset, count);
-                    DataReceived = h;
-                    return count;
-                }
+                    if (m_stop)
+                        break;
+                    // Reads only once the full count is buffered, so a partial arrival still ends in 0
+                    // when the time runs out.
+                    if (this.BytesToRead >= count)
+                    {
+                        count = this.Read(buffer, offset, count);
+                        DataReceived = h;
+                        return count;
+                    }
+                    // DoEvents keeps the UI responsive while waiting, but it can also run other
+                    // handlers, including ones that call back into this port.
+                    if (!Blocking)
+                        Application.DoEvents();
+                    System.Threading.Thread.Sleep(20);
+                    alltime += 20;
+                    // The second check after sleeping lets data that arrived in the final step be
+                    // picked up before the loop condition ends the wait.
+                    if (this.BytesToRead >= count)
+                    {
+                        count = this.Read(buffer, offset, count);
+                        DataReceived = h;
+                        return count;
+                    }
 
+                }
             }
-            DataReceived = h;
+            finally
+            {
+                DataReceived = h;
+            }
             return 0;
         }
 
@@ -289,26 +295,32 @@ namespace BelnoRel.Serial
              DataReceived = null;
             m_stop = false;
  
-            while (alltime <= timeout)
+            try
             {
-                if (m_stop)
-                    break;
-                if (this.BytesToRead > 0)
+                while (alltime <= timeout)
                 {
-                    DataReceived = h;
-                    return this.BytesToRead;
-                }
-                if (!Blocking)
-                    Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-                alltime += 20;
-                if (this.BytesToRead > 0)
-                {
-                    DataReceived = h;
-                    return this.BytesToRead;
+                    if (m_stop)
+                        break;
+                    if (this.BytesToRead > 0)
+                    {
+                        DataReceived = h;
+                        return this.BytesToRead;
+                    }
+                    if (!Blocking)
+                        Application.DoEvents();
+                    System.Threading.Thread.Sleep(20);
+                    alltime += 20;
+                    if (this.BytesToRead > 0)
+                    {
+                        DataReceived = h;
+                        return this.BytesToRead;
+                    }
                 }
             }
-            DataReceived = h;
+            finally
+            {
+                DataReceived = h;
+            }
 
             return 0;
 
@@ -321,6 +333,7 @@ namespace BelnoRel.Serial
             // made, with no cancel.
             cf.pg.SelectedObject = this;
             cf.ShowDialog();
+            cf.Dispose();
         }
 
         public string Info()

@@ -66,6 +66,11 @@ namespace BelnoRel.Tests
 
             SerialLine.RaiseDataReceived(m_port);
             Assert.Equal(2, calls);
+
+            m_port.Close();
+            Assert.Throws<InvalidOperationException>(() => m_port.WaitForData(100));
+            SerialLine.RaiseDataReceived(m_port);
+            Assert.Equal(3, calls);
         }
 
         [Fact]
