@@ -420,7 +420,7 @@ namespace BelnoRel.IECLocal {
                     //check break command
                     if(msg.type == RS_MSGTYPE_PROGCMD) {
                         String bb = String.Format("B{0:d}", Format_B);
-                        if(m_rxbuf.IndexOf(bb) >= 0) {
+                        if(m_rxbuf.IndexOf(bb) == 1) {
                             // A break frame is exactly SOH, 'B', format digit, ETX and BCC: five
                             // characters. A longer buffer containing the break text is dropped as
                             // not a message.
@@ -720,6 +720,9 @@ namespace BelnoRel.IECLocal {
 
                 }
 
+                m_error = RS_ERROR_NAK;
+                return false;
+
 
             }
 
@@ -753,7 +756,7 @@ namespace BelnoRel.IECLocal {
             // must contain '(' or Substring throws.
             pstr = pstr.Substring(0, pstr.IndexOf('('));
             pstr = pstr + "()";
-            pstr.Trim();
+            pstr = pstr.Trim();
 
             msg.value = String.Format("{0}R{1}{2}{3}{4}", (Char)RS_ASCII_SOH, m_fmtr, (Char)RS_ASCII_STX, pstr, (Char)RS_ASCII_ETX);
             bcch = bcc(msg.value, 1, msg.value.Length - 1);
@@ -830,7 +833,7 @@ namespace BelnoRel.IECLocal {
             // Everything after the first ')' is dropped. Without a ')', IndexOf returns -1 and the
             // command is sent as an empty string.
             pstr = pstr.Substring(0, pstr.IndexOf(')') + 1);
-            pstr.Trim();
+            pstr = pstr.Trim();
 
             if(!block)
                 msg.value = String.Format("{0}W{1}{2}{3}{4}", (Char)RS_ASCII_SOH, m_fmtw, (Char)RS_ASCII_STX, pstr, (Char)RS_ASCII_ETX);
@@ -876,7 +879,7 @@ namespace BelnoRel.IECLocal {
             Char bcch;
 
             pstr = pstr.Substring(0, pstr.IndexOf(')') + 1);
-            pstr.Trim();
+            pstr = pstr.Trim();
 
             msg.value = String.Format("{0}E{1}{2}{3}{4}", (Char)RS_ASCII_SOH, m_fmte, (Char)RS_ASCII_STX, pstr, (Char)RS_ASCII_ETX);
             bcch = bcc(msg.value, 1, msg.value.Length - 1);

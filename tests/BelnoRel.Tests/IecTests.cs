@@ -67,6 +67,7 @@ namespace BelnoRel.Tests
         [Fact]
         public void ProgrammingModeReadsWritesAndExecutes()
         {
+            m_meter.Meter.Registers.IecSeed = "B0B0";
             Assert.Equal("001234.567", ProgRead("1.8.0()"));
             Assert.Equal("[ACK]051[CR][LF]", m_messages[2].Substring(3));
             Assert.Equal("tx [SOH]P1[STX](00000000)[ETX][BCC=61]", m_messages[4]);
