@@ -723,7 +723,6 @@ namespace BelnoRel.IECLocal {
                 m_error = RS_ERROR_NAK;
                 return false;
 
-
             }
 
 
