@@ -260,7 +260,6 @@ namespace BelnoRel.Serial
                     if (this.BytesToRead >= count)
                     {
                         count = this.Read(buffer, offset, count);
-                        DataReceived = h;
                         return count;
                     }
                     // DoEvents keeps the UI responsive while waiting, but it can also run other
@@ -274,7 +273,6 @@ namespace BelnoRel.Serial
                     if (this.BytesToRead >= count)
                     {
                         count = this.Read(buffer, offset, count);
-                        DataReceived = h;
                         return count;
                     }
 
@@ -303,7 +301,6 @@ namespace BelnoRel.Serial
                         break;
                     if (this.BytesToRead > 0)
                     {
-                        DataReceived = h;
                         return this.BytesToRead;
                     }
                     if (!Blocking)
@@ -312,7 +309,6 @@ namespace BelnoRel.Serial
                     alltime += 20;
                     if (this.BytesToRead > 0)
                     {
-                        DataReceived = h;
                         return this.BytesToRead;
                     }
                 }
